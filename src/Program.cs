@@ -254,12 +254,12 @@ namespace DralaVik
         /// <summary>Uploads a new file under parentId ("" = organization root). Returns the file id.</summary>
         public async Task<string> UploadNewAsync(string filePath, string parentId, string name, CancellationToken ct)
         {
-            using (var form = new MultipartBody())
+            using (var form = new MultipartFormDataContent())
             {
-                form.AddFile("file", filePath, name);
+                AddFile(form, filePath, name);
                 // The parent field is left out for the root, so the server places the file at the
                 // top level.
-                if (!string.IsNullOrEmpty(parentId)) form.AddField("parent", parentId);
+                if (!string.IsNullOrEmpty(parentId)) AddField(form, "parent", parentId);
                 using (var res = await _http.SendAsync(Request(HttpMethod.Post, "files", form), ct).ConfigureAwait(false))
                 {
                     if (!res.IsSuccessStatusCode) throw new ApiException((int)res.StatusCode, await ReadErrorAsync(res).ConfigureAwait(false));
@@ -272,9 +272,9 @@ namespace DralaVik
 
         public async Task UploadVersionAsync(string fileId, string filePath, string name, CancellationToken ct)
         {
-            using (var form = new MultipartBody())
+            using (var form = new MultipartFormDataContent())
             {
-                form.AddFile("file", filePath, name);
+                AddFile(form, filePath, name);
                 using (var res = await _http.SendAsync(
                     Request(HttpMethod.Post, "files/" + Uri.EscapeDataString(fileId) + "/versions", form), ct).ConfigureAwait(false))
                 {
@@ -436,6 +436,7 @@ namespace DralaVik
             PollMinutes = 1;
         }
 
+        [System.Web.Script.Serialization.ScriptIgnore]
         public string Token
         {
             get

@@ -1,0 +1,10 @@
+namespace DralaVik
+{
+    enum SyncStatusKind
+    {
+        Idle,
+        Syncing,
+        Paused,
+        Error,
+    }
+}
