@@ -468,7 +468,9 @@ namespace DralaVik
                         if (!string.Equals(st.Path, r.Path, StringComparison.OrdinalIgnoreCase))
                         {
                             MoveLocal(st.Path, r.Path, isFolder: false);
-                            st.Path = r.Path;
+                            // The scanned entry moves with the file, so the push does not take the
+                            // old path for a local move.
+                            UpdateSubtreePath(st.Path, r.Path);
                         }
                         var remoteChanged = RemoteChanged(r, st);
                         var hasLocal = _local.TryGetValue(r.Path, out local);

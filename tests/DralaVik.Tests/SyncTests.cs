@@ -1,0 +1,142 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace DralaVik.Tests
+{
+    public class SyncTests
+    {
+        [Fact]
+        public void FirstSyncLeavesBothSidesAlike()
+        {
+            using (var h = new SyncHarness())
+            {
+                var docs = h.CreateRemoteFolder("Docs");
+                h.UploadRemote("a.txt", "remote a", docs);
+                h.UploadRemote("r.txt", "remote r");
+                h.WriteLocal("Local/b.txt", "local b");
+                h.WriteLocal("c.txt", "local c");
+
+                var result = h.Sync();
+
+                Assert.Equal(2, result.Downloaded);
+                Assert.Equal(3, result.Uploaded);
+                Assert.Equal("remote a", h.ReadLocal("Docs/a.txt"));
+                Assert.Equal("remote r", h.ReadLocal("r.txt"));
+                var remote = h.RemoteTree();
+                Assert.Equal(new[] { "Docs", "Docs/a.txt", "Local", "Local/b.txt", "c.txt", "r.txt" }, remote.Keys.OrderBy(k => k, System.StringComparer.Ordinal).ToArray());
+                Assert.Equal("local b", remote["Local/b.txt"].Value);
+                Assert.Equal("local c", remote["c.txt"].Value);
+                Assert.Equal("変更はありません", h.Sync().Summary);
+            }
+        }
+
+        [Fact]
+        public void EditOnBothSidesKeepsAConflictCopy()
+        {
+            using (var h = new SyncHarness())
+            {
+                var id = h.UploadRemote("x.txt", "v1");
+                h.Sync();
+                h.WriteLocal("x.txt", "local edit", 5);
+                h.UploadRemote("x.txt", "remote edit", null, id);
+
+                var result = h.Sync();
+
+                Assert.Equal(1, result.Conflicts);
+                Assert.Equal("remote edit", h.ReadLocal("x.txt"));
+                var copy = Directory.GetFiles(h.Root, "x (競合 *).txt").Single();
+                Assert.Equal("local edit", File.ReadAllText(copy));
+                Assert.Equal("local edit", h.RemoteTree()[Path.GetFileName(copy)].Value);
+            }
+        }
+
+        [Fact]
+        public void DeletionsTravelBothWaysButALocalEditSurvives()
+        {
+            using (var h = new SyncHarness())
+            {
+                h.UploadRemote("gone-locally.txt", "1");
+                var remoteGone = h.UploadRemote("gone-remotely.txt", "2");
+                var edited = h.UploadRemote("edited.txt", "3");
+                h.Sync();
+                File.Delete(h.Local("gone-locally.txt"));
+                h.Other.DeleteFileAsync(remoteGone, CancellationToken.None).Wait();
+                h.Other.DeleteFileAsync(edited, CancellationToken.None).Wait();
+                h.WriteLocal("edited.txt", "edited here", 5);
+
+                h.Sync();
+
+                var remote = h.RemoteTree();
+                Assert.False(remote.ContainsKey("gone-locally.txt"));
+                Assert.False(File.Exists(h.Local("gone-remotely.txt")));
+                Assert.Equal("edited here", remote["edited.txt"].Value);
+                Assert.NotEqual(edited, remote["edited.txt"].Key.Id);
+                Assert.Equal("edited here", h.ReadLocal("edited.txt"));
+            }
+        }
+
+        [Fact]
+        public void LocalRenameAndMoveKeepServerIds()
+        {
+            using (var h = new SyncHarness())
+            {
+                var folder = h.CreateRemoteFolder("Old");
+                h.UploadRemote("inner.txt", "inner", folder);
+                var target = h.CreateRemoteFolder("Target");
+                var file = h.UploadRemote("move-me.txt", "moving");
+                h.Sync();
+                h.Settle();
+                Directory.Move(h.Local("Old"), h.Local("New"));
+                File.Move(h.Local("move-me.txt"), h.Local("Target/moved.txt"));
+
+                h.Sync();
+
+                var remote = h.RemoteTree();
+                Assert.Equal(folder, remote["New"].Key.Id);
+                Assert.Equal("inner", remote["New/inner.txt"].Value);
+                Assert.False(remote.ContainsKey("Old"));
+                Assert.Equal(file, remote["Target/moved.txt"].Key.Id);
+                Assert.Equal(target, remote["Target/moved.txt"].Key.ParentId);
+                Assert.False(remote.ContainsKey("move-me.txt"));
+            }
+        }
+
+        [Fact]
+        public void RemoteRenameMovesTheLocalFile()
+        {
+            using (var h = new SyncHarness())
+            {
+                var id = h.UploadRemote("before.txt", "content");
+                h.Sync();
+                h.Settle();
+                h.Other.PatchFileAsync(id, "after.txt", null, false, CancellationToken.None).Wait();
+
+                h.Sync();
+
+                Assert.False(File.Exists(h.Local("before.txt")));
+                Assert.Equal("content", h.ReadLocal("after.txt"));
+                var remote = h.RemoteTree();
+                Assert.Equal(id, remote["after.txt"].Key.Id);
+                Assert.Single(remote);
+            }
+        }
+
+        [Fact]
+        public void NamesThatClashOnWindowsGetANumber()
+        {
+            using (var h = new SyncHarness())
+            {
+                h.UploadRemote("Report.txt", "upper");
+                h.UploadRemote("report.txt", "lower");
+
+                h.Sync();
+
+                Assert.Equal("upper", h.ReadLocal("Report.txt"));
+                Assert.Equal("lower", h.ReadLocal("report (2).txt"));
+                Assert.Equal(2, h.RemoteTree().Count);
+            }
+        }
+    }
+}
