@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -82,6 +83,10 @@ namespace DralaVik.Tests
             Assert.True(received.TryTake(out got, 10000));
             Assert.Equal(new[] { "dralavik://auth?code=abc", "--background" }, got);
 
+            // Under Mono a pipe is a Unix socket whose listener closes only after the handler
+            // returns; a client queued on it before then would be dropped, which Windows pipes
+            // never do. The second launch therefore comes a moment later.
+            Thread.Sleep(1000);
             Assert.True(SingleInstancePipe.Send(new string[0]));
             Assert.True(received.TryTake(out got, 10000));
             Assert.Equal(new[] { "__show__" }, got);

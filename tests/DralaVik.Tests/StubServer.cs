@@ -27,13 +27,16 @@ namespace DralaVik.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Url = "http://127.0.0.1:" + port;
-            _process = Process.Start(new ProcessStartInfo("dotnet",
+            var start = new ProcessStartInfo("dotnet",
                 "\"" + dll + "\" --urls " + Url + " --api-key " + ApiKey + " --email " + Email + " --org-name \"" + OrgName + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-            });
+            };
+            // No diagnostic pipes left in /tmp by the killed server.
+            start.EnvironmentVariables["DOTNET_EnableDiagnostics"] = "0";
+            _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { };
             _process.ErrorDataReceived += (s, e) => { };
             _process.BeginOutputReadLine();
