@@ -16,14 +16,31 @@ namespace DralaVik.Tests
         public readonly ApiClient Api;
         public readonly ApiClient Other;
         public readonly string Root = TestEnv.NewFolder("sync");
+        public readonly CloudFiles Cloud;
         public SyncEngine Engine;
 
-        public SyncHarness(CloudFiles cloud = null, bool keepLocal = false)
+        /// <summary>With onDemand, the folder is a Cloud Files sync root on the Windows stand-in.</summary>
+        public SyncHarness(bool onDemand = false)
         {
             if (File.Exists(AppPaths.StateFile)) File.Delete(AppPaths.StateFile);
             Api = Server.Client();
             Other = Server.Client();
-            Engine = new SyncEngine(Api, Root, cloud, keepLocal);
+            if (onDemand)
+            {
+                Cloud = new CloudFiles(Root);
+                Cloud.SetDownloader(DownloadForHydration);
+                string error;
+                if (!Cloud.RegisterAndConnect(out error)) throw new InvalidOperationException(error);
+            }
+            Engine = new SyncEngine(Api, Root, Cloud, false);
+        }
+
+        /// <summary>As TrayApp.DownloadForHydration: the whole file into a temp file.</summary>
+        private string DownloadForHydration(string remoteId)
+        {
+            var temp = Path.Combine(AppPaths.TempDir, "hydrate-" + Guid.NewGuid().ToString("N"));
+            Api.DownloadFileAsync(remoteId, temp, CancellationToken.None).GetAwaiter().GetResult();
+            return temp;
         }
 
         public SyncResult Sync()
@@ -88,6 +105,7 @@ namespace DralaVik.Tests
 
         public void Dispose()
         {
+            if (Cloud != null) Cloud.Unregister();
             Api.Dispose();
             Other.Dispose();
             Server.Dispose();
