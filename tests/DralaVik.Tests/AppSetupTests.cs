@@ -73,6 +73,26 @@ namespace DralaVik.Tests
         }
 
         [Fact]
+        public void SyncStateHoldsLargeTreesAndSetsAsideAnUnreadableFile()
+        {
+            File.WriteAllText(AppPaths.StateFile, "{\"Entries\": [");
+            var state = SyncState.Load();
+            Assert.Empty(state.Entries);
+            Assert.Equal("{\"Entries\": [", File.ReadAllText(AppPaths.StateFile + ".broken"));
+
+            // Far past the serializer's default 2 MB cap.
+            for (int i = 0; i < 20000; i++)
+                state.Entries["id" + i] = new StateEntry { Id = "id" + i, Path = "Folder " + (i % 50) + "/file " + i + ".txt", Type = "file", RemoteSize = i, Placeholder = i % 2 == 0 };
+            state.Save();
+            Assert.True(new FileInfo(AppPaths.StateFile).Length > 3000000);
+            var loaded = SyncState.Load();
+            Assert.Equal(20000, loaded.Entries.Count);
+            Assert.Equal("Folder 1/file 151.txt", loaded.Entries["id151"].Path);
+            Assert.False(loaded.Entries["id151"].Placeholder);
+            Assert.False(loaded.Entries["id151"].IsFolder);
+        }
+
+        [Fact]
         public void SecondLaunchHandsItsArgumentsToTheRunningCopy()
         {
             var received = new BlockingCollection<string[]>();

@@ -17,6 +17,8 @@ namespace DralaVik.Tests
                 h.UploadRemote("r.txt", "remote r");
                 h.WriteLocal("Local/b.txt", "local b");
                 h.WriteLocal("c.txt", "local c");
+                h.WriteLocal("~$c.docx", "office lock file");
+                h.WriteLocal("Local/desktop.ini", "shell file");
 
                 var result = h.Sync();
 
@@ -130,12 +132,17 @@ namespace DralaVik.Tests
             {
                 h.UploadRemote("Report.txt", "upper");
                 h.UploadRemote("report.txt", "lower");
+                h.UploadRemote("a:b?.txt", "forbidden characters");
+                h.UploadRemote("CON.txt", "device name");
 
                 h.Sync();
 
                 Assert.Equal("upper", h.ReadLocal("Report.txt"));
                 Assert.Equal("lower", h.ReadLocal("report (2).txt"));
-                Assert.Equal(2, h.RemoteTree().Count);
+                Assert.Equal("forbidden characters", h.ReadLocal("a_b_.txt"));
+                Assert.Equal("device name", h.ReadLocal("CON_.txt"));
+                Assert.Equal(4, h.RemoteTree().Count);
+                Assert.Equal("変更はありません", h.Sync().Summary);
             }
         }
     }
