@@ -572,7 +572,7 @@ namespace DralaVik
                     // stays online-only.
                     var keepContent = _owner._keepLocal || pinned || hydrated;
                     // Unpin while the placeholder is updated; pinned files are pinned again afterwards.
-                    if (keepContent) cloud.SetPin(path, false);
+                    if (pinned) cloud.SetPin(path, false);
                     if (!cloud.UpdatePlaceholder(path, file.Size, fileTime, file.Id, true))
                     {
                         await DownloadAsync(file, ct).ConfigureAwait(false);

@@ -37,11 +37,15 @@ namespace DralaVik.Tests
                 Assert.Equal("alpha", h.ReadLocal("Docs/a.txt"));
                 Assert.False(OnlineOnly(h, "Docs/a.txt"));
 
-                // Keep new files on this device; a pinned placeholder is fetched by the next sync.
+                // Keep new files on this device; a pinned placeholder is fetched by the next sync;
+                // a file on this device stays there when it changes on the server.
                 h.Engine.KeepLocal = true;
                 h.UploadRemote("c.txt", "charlie");
                 Assert.True(h.Cloud.SetPin(h.Local("b.txt"), true));
+                h.UploadRemote("a.txt", "alpha 2", null, h.RemoteTree()["Docs/a.txt"].Key.Id);
                 var result = h.Sync();
+                Assert.Equal("alpha 2", h.ReadLocal("Docs/a.txt"));
+                Assert.False(OnlineOnly(h, "Docs/a.txt"));
                 Assert.Equal("charlie", h.ReadLocal("c.txt"));
                 Assert.Equal("bravo", h.ReadLocal("b.txt"));
                 Assert.False(OnlineOnly(h, "b.txt"));
