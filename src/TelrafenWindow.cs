@@ -27,7 +27,7 @@ namespace DralaVik
         private readonly TextBlock _account = new TextBlock { TextWrapping = TextWrapping.Wrap };
         private readonly TextBlock _status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
         private readonly TextBlock _lastSync = new TextBlock { Foreground = Brushes.Gray };
-        private readonly Button _pause = new Button();
+        private readonly Button _pause;
 
         private readonly TextBlock _usage = new TextBlock();
         private readonly TextBlock _counts = new TextBlock();
@@ -65,9 +65,7 @@ namespace DralaVik
             _signedOut.Children.Add(_loginError);
 
             // Signed in: account, status and the everyday actions.
-            _pause.Padding = new Thickness(10, 4, 10, 4);
-            _pause.Margin = new Thickness(0, 6, 6, 0);
-            _pause.Click += (s, e) => { _app.TogglePause(); UpdateStatus(_app.StatusKind, _app.StatusText); };
+            _pause = Command(string.Empty, () => { _app.TogglePause(); UpdateStatus(_app.StatusKind, _app.StatusText); });
             _signedIn.Children.Add(_account);
             _signedIn.Children.Add(_status);
             _signedIn.Children.Add(_lastSync);

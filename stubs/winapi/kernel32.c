@@ -15,13 +15,10 @@
 
 #define OPEN_EXISTING 3
 #define FILE_ATTRIBUTE_TAG_INFO_CLASS 9
-#define FILE_ATTRIBUTE_DIRECTORY 0x10u
 #define FILE_ATTRIBUTE_ARCHIVE 0x20u
 #define FILE_ATTRIBUTE_REPARSE_POINT 0x400u
 #define FILE_ATTRIBUTE_PINNED 0x80000u
 #define FILE_ATTRIBUTE_UNPINNED 0x100000u
-#define FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS 0x400000u
-#define IO_REPARSE_TAG_CLOUD 0x9000001Au
 #define DDD_RAW_TARGET_PATH 0x1u
 #define DDD_REMOVE_DEFINITION 0x2u
 #define DDD_EXACT_MATCH_ON_REMOVE 0x4u
@@ -83,8 +80,8 @@ int32_t GetFileInformationByHandleEx(stub_handle *h, int32_t info_class, FILE_AT
         info->FileAttributes |= FILE_ATTRIBUTE_REPARSE_POINT | (state.on_disk ? 0 : FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS);
         info->ReparseTag = IO_REPARSE_TAG_CLOUD;
     }
-    if (state.pin == 1) info->FileAttributes |= FILE_ATTRIBUTE_PINNED;
-    if (state.pin == 2) info->FileAttributes |= FILE_ATTRIBUTE_UNPINNED;
+    if (state.pin == CF_PIN_STATE_PINNED) info->FileAttributes |= FILE_ATTRIBUTE_PINNED;
+    if (state.pin == CF_PIN_STATE_UNPINNED) info->FileAttributes |= FILE_ATTRIBUTE_UNPINNED;
     return 1;
 }
 

@@ -12,6 +12,13 @@
 #include <stdint.h>
 #include <sys/types.h>
 
+/* How the two libraries encode placeholder state: kernel32 reports it, cldapi reads it back. */
+#define FILE_ATTRIBUTE_DIRECTORY 0x10u
+#define FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS 0x400000u
+#define IO_REPARSE_TAG_CLOUD 0x9000001Au
+#define CF_PIN_STATE_PINNED 1
+#define CF_PIN_STATE_UNPINNED 2
+
 typedef int32_t HRESULT;
 typedef uint16_t WCHAR;
 

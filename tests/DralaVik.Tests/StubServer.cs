@@ -37,8 +37,7 @@ namespace DralaVik.Tests
             // No diagnostic pipes left in /tmp by the killed server.
             start.EnvironmentVariables["DOTNET_EnableDiagnostics"] = "0";
             _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { };
-            _process.ErrorDataReceived += (s, e) => { };
+            // Its output is read and dropped, so a full pipe never stalls it.
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             using (var http = new HttpClient())
