@@ -818,6 +818,9 @@ namespace DralaVik
                 _cloud.Dispose();
                 _cloud = null;
             }
+            // A new folder starts from an empty sync state. The old one lists the old folder's
+            // files, which would look deleted locally and be deleted on the server.
+            if (folderChanged) new SyncState().Save();
 
             _config.DriveLetter = DriveMapper.NormalizeLetter(letter);
             _config.SyncFolder = folder;
