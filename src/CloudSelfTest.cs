@@ -14,7 +14,7 @@ namespace DralaVik
     {
         private const string RemoteId = "selftest-file";
 
-        public static int Run()
+        public static void Run()
         {
             var root = Path.Combine(AppPaths.TempDir, "selftest-" + Guid.NewGuid().ToString("N"));
             var content = Encoding.UTF8.GetBytes("DralaVik cloud self-test " + DateTime.UtcNow.ToString("o"));
@@ -52,7 +52,6 @@ namespace DralaVik
             }
             Report("cloud self-test " + (ok ? "PASSED" : "FAILED"));
             Environment.ExitCode = ok ? 0 : 1;
-            return Environment.ExitCode;
         }
 
         private static bool Step(string name, bool passed, string detail)

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -121,7 +122,9 @@ namespace DralaVik.Tests
         [Fact]
         public void CloudSelfTestPasses()
         {
-            Assert.Equal(0, CloudSelfTest.Run());
+            Environment.ExitCode = 1;
+            CloudSelfTest.Run();
+            Assert.Equal(0, Environment.ExitCode);
             Assert.Empty(Directory.GetDirectories(AppPaths.TempDir, "selftest-*"));
         }
 
