@@ -36,6 +36,7 @@ namespace DralaVik
         private const int CF_PIN_STATE_UNPINNED = 2;
         private const int CF_IN_SYNC_STATE_IN_SYNC = 1;
         private const uint CF_PLACEHOLDER_STATE_PLACEHOLDER = 0x00000001;
+        private const uint CF_PLACEHOLDER_STATE_PARTIAL = 0x00000010;
         private const uint CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK = 0x00000020;
         private const uint CF_CALLBACK_TYPE_FETCH_DATA = 0;
         private const uint CF_CALLBACK_TYPE_NONE = 0xFFFFFFFF;
@@ -878,9 +879,9 @@ namespace DralaVik
                 if (state == CF_CALLBACK_TYPE_NONE) return false;
 
                 placeholder = (state & CF_PLACEHOLDER_STATE_PLACEHOLDER) != 0;
-                // Hydrated means a placeholder with no part missing from disk. A partially
-                // hydrated file counts as not hydrated.
-                hydrated = placeholder && (state & CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK) == 0;
+                // Hydrated means a placeholder with no part missing from disk. A fully
+                // dehydrated file (partial) and a partially hydrated one count as not hydrated.
+                hydrated = placeholder && (state & (CF_PLACEHOLDER_STATE_PARTIAL | CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK)) == 0;
                 if (placeholder)
                 {
                     int pinState;
@@ -1028,9 +1029,9 @@ namespace DralaVik
                         if (hr < 0)
                         {
                             Log.Write("CfExecute failed 0x" + hr.ToString("X8"));
-                            // After a failed chunk nothing more is sent for this request. The
-                            // request is not failed explicitly either.
-                            return;
+                            // After a failed chunk nothing more is sent; the caller fails the
+                            // request.
+                            throw new IOException("CfExecute failed 0x" + hr.ToString("X8"));
                         }
                     }
                     finally
@@ -1039,6 +1040,8 @@ namespace DralaVik
                     }
                     offset += read;
                 }
+                // A download shorter than the placeholder fails the request too.
+                if (offset < info.FileSize) throw new IOException("downloaded file is shorter than the placeholder");
             }
         }
 

@@ -36,7 +36,7 @@
 #define CF_UPDATE_FLAG_MARK_IN_SYNC 0x2
 #define CF_UPDATE_FLAG_DEHYDRATE 0x4
 #define CF_PLACEHOLDER_STATE_PLACEHOLDER 0x1
-#define CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK 0x20
+#define CF_PLACEHOLDER_STATE_PARTIAL 0x10
 
 /* ---- struct layouts, as CloudFiles declares them ---- */
 
@@ -477,11 +477,12 @@ HRESULT CfGetPlaceholderInfo(stub_handle *h, int32_t info_class, void *buffer, u
     return hr;
 }
 
+/* Content is fetched whole here, so a placeholder is partial (none of it on disk) or full. */
 uint32_t CfGetPlaceholderStateFromAttributeTag(uint32_t attributes, uint32_t tag)
 {
     if ((tag & 0xFFFF0FFFu) != IO_REPARSE_TAG_CLOUD) return 0;
     return CF_PLACEHOLDER_STATE_PLACEHOLDER
-        | ((attributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) ? CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK : 0);
+        | ((attributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) ? CF_PLACEHOLDER_STATE_PARTIAL : 0);
 }
 
 /* ---- hydration ---- */
