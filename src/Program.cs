@@ -172,7 +172,7 @@ namespace DralaVik
                     Token = Str(root, "token"),
                     Email = user != null ? Str(user, "email") : null,
                     OrgId = org != null ? Str(org, "id") : null,
-                    OrgName = null,
+                    OrgName = org != null ? Str(org, "name") : null,
                 };
             }
         }

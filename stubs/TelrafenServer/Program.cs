@@ -69,7 +69,7 @@ app.MapPost("/api/auth/desktop/token", (TokenRequest body) =>
         login.Used = true;
         var token = NewId() + NewId();
         tokens.Add(token);
-        return Results.Json(new { token, user = new { email }, org = new { id = orgId } });
+        return Results.Json(new { token, user = new { email }, org = new { id = orgId, name = orgName } });
     }
 });
 

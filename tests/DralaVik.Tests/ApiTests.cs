@@ -39,6 +39,7 @@ namespace DralaVik.Tests
             {
                 var result = anonymous.ExchangeDesktopAsync(code, verifier, CancellationToken.None).Result;
                 Assert.Equal(StubServer.Email, result.Email);
+                Assert.Equal(StubServer.OrgName, result.OrgName);
                 using (var api = _server.Client(result.Token))
                 {
                     var me = api.GetMeAsync(CancellationToken.None).Result;
