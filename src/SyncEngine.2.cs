@@ -177,12 +177,12 @@ namespace DralaVik
                 }
                 catch (ApiException ex)
                 {
-                    // An authentication failure aborts the whole walk. Any other listing error
-                    // only drops that folder's subtree from this pass.
-                    if (ex.StatusCode == 401) throw;
+                    // An authentication failure or a temporary server error aborts the whole
+                    // walk, since the deletion pass would take the files of a folder that failed
+                    // to list as remotely deleted. Any other listing error (a folder gone or not
+                    // allowed) only drops that folder's subtree from this pass.
+                    if (ex.StatusCode == 401 || ex.StatusCode == 408 || ex.StatusCode == 429 || ex.StatusCode >= 500) throw;
                     Log.Write("list children failed (parent " + (parentId ?? "root") + "): " + ex.Message);
-                    // Entries under a folder that failed to list are missing from the remote tree.
-                    // The deletion pass may then take their local copies as remotely deleted.
                     continue;
                 }
 
@@ -375,6 +375,16 @@ namespace DralaVik
                 return null;
             }
 
+            /// <summary>
+            /// A file as it stands on disk, for one the scan passed over because it was written
+            /// in the last 3 seconds; null when no file is there.
+            /// </summary>
+            private LocalEntry OnDisk(string path)
+            {
+                var info = new FileInfo(Full(path));
+                return info.Exists ? new LocalEntry { Path = path, Size = info.Length, MtimeMs = TextUtil.ToUnixMs(info.LastWriteTimeUtc) } : null;
+            }
+
             private static bool RemoteChanged(RemoteEntry r, StateEntry st)
             {
                 // A file not recorded in the state always counts as remotely changed.
@@ -473,7 +483,7 @@ namespace DralaVik
                             UpdateSubtreePath(st.Path, r.Path);
                         }
                         var remoteChanged = RemoteChanged(r, st);
-                        var hasLocal = _local.TryGetValue(r.Path, out local);
+                        var hasLocal = _local.TryGetValue(r.Path, out local) || (local = OnDisk(r.Path)) != null;
                         var localChanged = hasLocal && LocalChanged(local, st);
                         // Both sides changed, so the local edit is kept as a conflict copy and the
                         // remote version is brought in at the original path.
@@ -495,7 +505,7 @@ namespace DralaVik
                     else
                     {
                         LocalEntry occupant;
-                        if (_local.TryGetValue(r.Path, out occupant) && !occupant.IsFolder)
+                        if ((_local.TryGetValue(r.Path, out occupant) || (occupant = OnDisk(r.Path)) != null) && !occupant.IsFolder)
                         {
                             // Could be an unrecorded local file in the way: compare content first.
                             if (occupant.Size == r.Size)
@@ -1109,9 +1119,11 @@ namespace DralaVik
                         continue;
                     }
                     // Gone remotely but present locally and unedited: a remote deletion, applied
-                    // locally.
+                    // locally. An edited file that the first pass could not upload is kept for
+                    // the next pass.
                     if (local && !remote)
                     {
+                        if (LocalChanged(OnDisk(st.Path), st)) continue;
                         Say("削除: " + st.Path);
                         try
                         {
