@@ -427,6 +427,12 @@ namespace DralaVik
                     SetStatus(SyncStatusKind.Idle, "この PC ではオンデマンド表示を利用できません。通常の同期で動作します。");
                 }
             }
+            else if (!_cloud.IsReady)
+            {
+                // A sign-out disconnected it, so the same registration is connected again.
+                string cloudError;
+                if (!_cloud.RegisterAndConnect(out cloudError)) Log.Write("cloud files unavailable: " + cloudError);
+            }
             _syncCts = new CancellationTokenSource();
             _engine = new SyncEngine(_api, _config.SyncFolder, _cloud, _config.DownloadNewFiles);
             _engine.Status += OnEngineStatus;
@@ -595,8 +601,9 @@ namespace DralaVik
             if (_api == null || !_config.IsSignedIn) return;
             if (reason == "manual" || reason == "start" || reason == "login") Log.Write("sync requested (" + reason + ")");
             if (_paused) { SetStatus(SyncStatusKind.Paused, "同期は一時停止中です"); return; }
-            // With auto-sync off, only manual and login requests go through.
-            if (!_config.AutoSync && reason != "manual" && reason != "login") return;
+            // With auto-sync off, only manual and login requests go through, and the retry of
+            // one that was queued during a run.
+            if (!_config.AutoSync && reason != "manual" && reason != "login" && reason != "retry") return;
             lock (_syncGate)
             {
                 // A trigger that arrives during a run is only queued, never run in parallel.
