@@ -541,10 +541,10 @@ namespace DralaVik
                 // failed write leaves the previous config file in place.
                 var tmp = path + ".tmp";
                 File.WriteAllText(tmp, Json.Serialize(this), new UTF8Encoding(false));
-                // File.Move on this framework will not overwrite, so the old file must be removed
-                // first.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                // File.Move on this framework will not overwrite, so an old file is replaced in
+                // one step; there is never a moment without a config file.
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
             }
             catch (Exception ex) { Log.Error("save config", ex); }
         }

@@ -55,10 +55,10 @@ namespace DralaVik {
                 // write to a temp file then move, so a crash mid-save can't corrupt the state
                 string tmp = AppPaths.StateFile + ".tmp";
                 File.WriteAllText(tmp, Json.Serialize(this), new UTF8Encoding(false));
-                // File.Move on .NET Framework throws if the target exists, so the old file must go
-                // first.
-                if (File.Exists(AppPaths.StateFile)) File.Delete(AppPaths.StateFile);
-                File.Move(tmp, AppPaths.StateFile);
+                // File.Move on .NET Framework throws if the target exists, so the old file is
+                // replaced in one step instead.
+                if (File.Exists(AppPaths.StateFile)) File.Replace(tmp, AppPaths.StateFile, null);
+                else File.Move(tmp, AppPaths.StateFile);
             } catch (Exception ex) { Log.Error("save sync state", ex); }
         }
     }
