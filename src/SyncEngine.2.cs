@@ -376,8 +376,8 @@ namespace DralaVik
             }
 
             /// <summary>
-            /// A file as it stands on disk, for one the scan passed over because it was written
-            /// in the last 3 seconds; null when no file is there.
+            /// A file as it stands on disk now, null when no file is there: for one the scan
+            /// passed over because it was written in the last 3 seconds, or one read after it.
             /// </summary>
             private LocalEntry OnDisk(string path)
             {

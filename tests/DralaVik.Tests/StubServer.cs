@@ -22,11 +22,7 @@ namespace DralaVik.Tests
         public StubServer()
         {
             var dll = typeof(StubServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "TelrafenServer").Value;
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = "http://127.0.0.1:" + port;
+            Url = FreeLoopbackUrl();
             var start = new ProcessStartInfo("dotnet",
                 "\"" + dll + "\" --urls " + Url + " --api-key " + ApiKey + " --email " + Email + " --org-name \"" + OrgName + "\"")
             {
@@ -56,6 +52,16 @@ namespace DralaVik.Tests
                     }
                 }
             }
+        }
+
+        /// <summary>An http address on a loopback port that is free now.</summary>
+        public static string FreeLoopbackUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "http://127.0.0.1:" + port;
         }
 
         public ApiClient Client(string token = ApiKey)

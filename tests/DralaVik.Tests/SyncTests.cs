@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -198,10 +197,7 @@ namespace DralaVik.Tests
 
         public FailingListProxy(string target, string failingFolder)
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            Url = StubServer.FreeLoopbackUrl();
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             Task.Run(async () =>
