@@ -32,12 +32,13 @@ namespace DralaVik
         private const uint CF_OPEN_FILE_FLAG_EXCLUSIVE = 0x00000001;
         private const uint CF_OPEN_FILE_FLAG_WRITE_ACCESS = 0x00000002;
         private const uint CF_SET_PIN_FLAG_NONE = 0x00000000;
-        private const int CF_PIN_STATE_PINNED = 1;
-        private const int CF_PIN_STATE_UNPINNED = 2;
+        public const int CF_PIN_STATE_PINNED = 1;
+        public const int CF_PIN_STATE_UNPINNED = 2;
         private const int CF_IN_SYNC_STATE_IN_SYNC = 1;
         private const uint CF_PLACEHOLDER_STATE_PLACEHOLDER = 0x00000001;
         private const uint CF_PLACEHOLDER_STATE_PARTIAL = 0x00000010;
         private const uint CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK = 0x00000020;
+        private const uint CF_PLACEHOLDER_STATE_INVALID = 0xFFFFFFFF;
         private const uint CF_CALLBACK_TYPE_FETCH_DATA = 0;
         private const uint CF_CALLBACK_TYPE_NONE = 0xFFFFFFFF;
         private const uint CF_OPERATION_TYPE_TRANSFER_DATA = 0;
@@ -380,7 +381,7 @@ namespace DralaVik
             _current = this;
             try
             {
-                System.IO.Directory.CreateDirectory(_root);
+                Directory.CreateDirectory(_root);
             }
             catch (Exception ex)
             {
@@ -616,7 +617,7 @@ namespace DralaVik
                     FileIdentity = idPtr,
                     FileIdentityLength = (uint)idBytes.Length,
                     Flags = CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC
-                        | (isDirectory ? CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION : (uint)0),
+                        | (isDirectory ? CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION : 0),
                     Result = 0,
                     CreateUsn = 0
                 };
@@ -681,7 +682,7 @@ namespace DralaVik
                     Marshal.Copy(idBytes, 0, idPtr, idBytes.Length);
                 }
                 // The file is always marked in sync. Dehydration is added only when requested.
-                uint updateFlags = CF_UPDATE_FLAG_MARK_IN_SYNC | (dehydrate ? CF_UPDATE_FLAG_DEHYDRATE : (uint)0);
+                uint updateFlags = CF_UPDATE_FLAG_MARK_IN_SYNC | (dehydrate ? CF_UPDATE_FLAG_DEHYDRATE : 0);
                 int hr = CfUpdatePlaceholder(handle, metaPtr, idPtr, (uint)idBytes.Length,
                     IntPtr.Zero, 0, updateFlags, IntPtr.Zero, IntPtr.Zero);
                 return hr >= 0;
@@ -874,9 +875,9 @@ namespace DralaVik
                 }
 
                 uint state = CfGetPlaceholderStateFromAttributeTag(tagInfo.FileAttributes, tagInfo.ReparseTag);
-                // The all-ones value is the invalid state, reported when the attribute and tag
-                // pair is not a cloud placeholder.
-                if (state == CF_CALLBACK_TYPE_NONE) return false;
+                // The invalid state is reported when the attribute and tag pair is not a cloud
+                // placeholder.
+                if (state == CF_PLACEHOLDER_STATE_INVALID) return false;
 
                 placeholder = (state & CF_PLACEHOLDER_STATE_PLACEHOLDER) != 0;
                 // Hydrated means a placeholder with no part missing from disk. A fully

@@ -312,12 +312,12 @@ namespace DralaVik
                 if (!_cloud.TryGetState(full, out placeholder, out hydrated, out pinned)) continue;
                 if (!placeholder) continue;
 
-                // Pin state 1: keep on this device, 2: online only.
+                // Pinned: keep on this device, unpinned: online only.
                 int pin;
                 var pinKnown = _cloud.TryGetPinState(full, out pin);
                 // The explicit pin state takes priority. The pinned flag from TryGetState is used
                 // only when no pin state can be read.
-                var shouldPin = pinKnown ? pin == 1 : pinned;
+                var shouldPin = pinKnown ? pin == CloudFiles.CF_PIN_STATE_PINNED : pinned;
                 if (shouldPin && !hydrated)
                 {
                     Report("このデバイスに保存: " + e.Path);
@@ -330,7 +330,7 @@ namespace DralaVik
                     }
                 }
                 // Release content for files that are online-only but were left hydrated.
-                else if (pinKnown && pin == 2 && hydrated && _cloud.Dehydrate(full, e.Id))
+                else if (pinKnown && pin == CloudFiles.CF_PIN_STATE_UNPINNED && hydrated && _cloud.Dehydrate(full, e.Id))
                 {
                     done++;
                 }
