@@ -112,7 +112,6 @@ namespace DralaVik
                 if (obj != null)
                 {
                     if (obj.ContainsKey("error") && obj["error"] != null) msg = Convert.ToString(obj["error"], CultureInfo.InvariantCulture);
-                    if (obj.ContainsKey("code") && obj["code"] != null) Convert.ToString(obj["code"], CultureInfo.InvariantCulture);
                 }
             }
             catch { }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Windows;
 
@@ -13,13 +14,13 @@ namespace DralaVik
         {
             // Self-test and uninstall modes run before the mutex is taken, so they work even while
             // the tray copy is running.
-            if (args != null && System.Linq.Enumerable.Any(args, a =>
+            if (args != null && args.Any(a =>
                 string.Equals(a, "--cloud-selftest", StringComparison.OrdinalIgnoreCase)))
             {
                 CloudSelfTest.Run();
                 return;
             }
-            if (args != null && System.Linq.Enumerable.Any(args, a =>
+            if (args != null && args.Any(a =>
                 string.Equals(a, "--prepare-uninstall", StringComparison.OrdinalIgnoreCase)))
             {
                 CloudUninstall.Run();

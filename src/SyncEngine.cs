@@ -513,12 +513,12 @@ namespace DralaVik
                                 var hash = TextUtil.Sha256Hex(Full(r.Path));
                                 if (string.IsNullOrEmpty(r.Sha256) || string.Equals(hash, r.Sha256, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var info = File.GetLastWriteTimeUtc(Full(r.Path));
+                                    var lastWrite = File.GetLastWriteTimeUtc(Full(r.Path));
                                     _state.Entries[r.Id] = new StateEntry
                                     {
                                         Id = r.Id, Path = r.Path, Type = "file",
                                         RemoteSize = r.Size, RemoteHash = r.Sha256,
-                                        LocalSize = occupant.Size, LocalMtimeMs = TextUtil.ToUnixMs(info),
+                                        LocalSize = occupant.Size, LocalMtimeMs = TextUtil.ToUnixMs(lastWrite),
                                     };
                                     // When the remote has no hash, a same-size file is adopted
                                     // without comparing its content.
@@ -754,8 +754,8 @@ namespace DralaVik
                         if (!_state.Entries.TryGetValue(r.Id, out st))
                         {
                             // Untracked twin: record it as in sync.
-                            var info = File.GetLastWriteTimeUtc(Full(local.Path));
-                            _state.Entries[r.Id] = new StateEntry { Id = r.Id, Path = local.Path, Type = "file", RemoteSize = r.Size, RemoteHash = r.Sha256, LocalSize = local.Size, LocalMtimeMs = TextUtil.ToUnixMs(info) };
+                            var lastWrite = File.GetLastWriteTimeUtc(Full(local.Path));
+                            _state.Entries[r.Id] = new StateEntry { Id = r.Id, Path = local.Path, Type = "file", RemoteSize = r.Size, RemoteHash = r.Sha256, LocalSize = local.Size, LocalMtimeMs = TextUtil.ToUnixMs(lastWrite) };
                             continue;
                         }
                         if (LocalChanged(local, st))
