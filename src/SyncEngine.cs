@@ -377,7 +377,8 @@ namespace DralaVik
 
             /// <summary>
             /// A file as it stands on disk now, null when no file is there: for one the scan
-            /// passed over because it was written in the last 3 seconds, or one read after it.
+            /// passed over because it was written in the last 3 seconds, or one the deletion pass
+            /// reads after it.
             /// </summary>
             private LocalEntry OnDisk(string path)
             {
@@ -1012,8 +1013,7 @@ namespace DralaVik
                     }
                     if (local && !remote)
                     {
-                        var info = new FileInfo(Full(st.Path));
-                        var localEntry = new LocalEntry { Path = st.Path, Size = info.Length, MtimeMs = TextUtil.ToUnixMs(info.LastWriteTimeUtc) };
+                        var localEntry = OnDisk(st.Path);
                         // A file deleted remotely but edited locally is uploaded as a new file. An
                         // unedited one is deleted locally further below.
                         if (LocalChanged(localEntry, st))
@@ -1031,10 +1031,10 @@ namespace DralaVik
                                     // snapshot still holds the old object, which is no longer in
                                     // the state.
                                     _state.Entries.Remove(st.Id);
-                                    var remoteEntry = new RemoteEntry { Id = id, Name = TextUtil.LeafName(st.Path), ParentId = parentId, IsFolder = false, Size = info.Length, Sha256 = hash, Path = st.Path };
+                                    var remoteEntry = new RemoteEntry { Id = id, Name = TextUtil.LeafName(st.Path), ParentId = parentId, IsFolder = false, Size = localEntry.Size, Sha256 = hash, Path = st.Path };
                                     _remoteById[id] = remoteEntry;
                                     _remoteByPath[st.Path] = remoteEntry;
-                                    _state.Entries[id] = new StateEntry { Id = id, Path = st.Path, Type = "file", RemoteSize = info.Length, RemoteHash = hash, LocalSize = info.Length, LocalMtimeMs = localEntry.MtimeMs };
+                                    _state.Entries[id] = new StateEntry { Id = id, Path = st.Path, Type = "file", RemoteSize = localEntry.Size, RemoteHash = hash, LocalSize = localEntry.Size, LocalMtimeMs = localEntry.MtimeMs };
                                     MarkInSync(st.Path);
                                     _result.Uploaded++;
                                 }
