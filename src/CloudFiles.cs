@@ -1029,9 +1029,8 @@ namespace DralaVik
                         int hr = CfExecute(ref op, ref p);
                         if (hr < 0)
                         {
-                            Log.Write("CfExecute failed 0x" + hr.ToString("X8"));
-                            // After a failed chunk nothing more is sent; the caller fails the
-                            // request.
+                            // After a failed chunk nothing more is sent; the caller logs the
+                            // failure and fails the request.
                             throw new IOException("CfExecute failed 0x" + hr.ToString("X8"));
                         }
                     }
